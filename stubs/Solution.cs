@@ -106,3 +106,11 @@ namespace JetBrains.ProjectModel.Impl
     }
   }
 }
+
+namespace JetBrains.ProjectModel.ProjectsHost.SolutionHost
+{
+  /// <summary>
+  /// The stand-in's own solution-host zone, active from the start.
+  /// </summary>
+  public interface IHostSolutionZone : JetBrains.Application.BuildScript.Application.Zones.IZone { }
+}
