@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using JetBrains.ProjectModel;
 using JetBrains.ReSharper.Psi;
 using JetBrains.ReSharper.Psi.CSharp;
@@ -234,6 +235,22 @@ namespace JetBrains.CommandLine.DupFinder.Library.CSharp
         return false;
       TokenNodeType tokenType = token.GetTokenType();
       return tokenType == CSharpTokenType.LBRACE || tokenType == CSharpTokenType.RBRACE;
+    }
+
+    /// <summary>
+    /// The comments before the file's first code, one a line, skipping whitespace between them.
+    /// </summary>
+    public string PeekBeginningComment(IFile file)
+    {
+      var comment = new StringBuilder();
+      for (var node = file.FirstChild; node is ITokenNode token; node = node.NextSibling)
+      {
+        if (token.GetTokenType().IsComment)
+          comment.AppendLine(node.GetText());
+        else if (!token.GetTokenType().IsWhitespace)
+          break;
+      }
+      return comment.ToString();
     }
 
     /// <summary>

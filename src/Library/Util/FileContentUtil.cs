@@ -28,7 +28,7 @@ namespace JetBrains.CommandLine.DupFinder.Library.Util
             return content;
         }
 
-        public static LineIndex GetLineIndex(SourceFile source)
+        public static LineIndex GetLineIndex(this SourceFile source)
         {
             string fileName = source.Location.FullPath;
             LineIndex res;

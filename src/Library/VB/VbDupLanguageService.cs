@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using JetBrains.ProjectModel;
 using JetBrains.ReSharper.Psi;
 using JetBrains.ReSharper.Psi.Modules;
@@ -201,6 +202,22 @@ namespace JetBrains.CommandLine.DupFinder.Library.VB
         return false;
       TokenNodeType tokenType = token.GetTokenType();
       return tokenType == VBTokenType.LBRACE || tokenType == VBTokenType.RBRACE;
+    }
+
+    /// <summary>
+    /// The comments before the file's first code, one a line, skipping whitespace between them.
+    /// </summary>
+    public string PeekBeginningComment(IFile file)
+    {
+      var comment = new StringBuilder();
+      for (var node = file.FirstChild; node is ITokenNode token; node = node.NextSibling)
+      {
+        if (token.GetTokenType().IsComment)
+          comment.AppendLine(node.GetText());
+        else if (!IsWhitespace(node))
+          break;
+      }
+      return comment.ToString();
     }
 
     private static bool IsWhitespace(ITreeNode node)
