@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using JetBrains.Application.BuildScript.Application;
-using JetBrains.Application.BuildScript.Platforms;
 using JetBrains.Application.Environment.HostParameters;
 using JetBrains.CommandLine.DupFinder.Environment;
 using JetBrains.ReSharperAutomationTools.CommandLine.Common.Application;

@@ -1,10 +1,12 @@
 using System.Linq;
+using JetBrains.Application;
 using JetBrains.CommandLine.DupFinder.Library;
 using JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util;
 using JetBrains.Util;
 
 namespace JetBrains.CommandLine.DupFinder.Application.Console
 {
+  [ShellComponent]
   internal class DupFinderSettingsConsole : DupFinderSettings
   {
     public DupFinderSettingsConsole(
@@ -20,7 +22,7 @@ namespace JetBrains.CommandLine.DupFinder.Application.Console
       SkipByBeginningCommentSubstring.Clear();
       // 50 is only an interim value; it is overwritten from the options a few lines below.
       DiscardCost = 50;
-      Hashing = new Hasher.StdHashSettings();
+      Hashing = new Library.Hasher.StdHashSettings();
 
       SkipRegionMessageSubstring.AddRange(options.ExcludeCodeRegionsByNameSubstring);
       SkipByBeginningCommentSubstring.AddRange(options.ExcludeFilesByStartingCommentSubstring);

@@ -3,6 +3,7 @@ using JetBrains.Application;
 using JetBrains.Application.PersistentMap;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Threading;
+using JetBrains.CommandLine.DupFinder.Library;
 using JetBrains.DataFlow;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Settings.Storages;
