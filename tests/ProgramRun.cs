@@ -17,6 +17,11 @@ namespace JetBrains.CommandLine.DupFinder.Tests
 
     public static ProgramRun Run(string folder, params string[] args)
     {
+      return Run(folder, () => DupFinderProgram.Main(args));
+    }
+
+    public static ProgramRun Run(string folder, Func<int> main)
+    {
       var oldOut = System.Console.Out;
       var oldError = System.Console.Error;
       var oldFolder = Directory.GetCurrentDirectory();
@@ -26,7 +31,7 @@ namespace JetBrains.CommandLine.DupFinder.Tests
       Directory.SetCurrentDirectory(folder);
       try
       {
-        var exitCode = DupFinderProgram.Main(args);
+        var exitCode = main();
         return new ProgramRun { ExitCode = exitCode, Output = output.ToString() };
       }
       finally
