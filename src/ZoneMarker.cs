@@ -3,9 +3,7 @@ using JetBrains.Annotations;
 using JetBrains.Application.Build.Validation;
 using JetBrains.Application.BuildScript.Application;
 using JetBrains.Application.BuildScript.Application.Zones;
-using JetBrains.Application.BuildScript.Solution;
 using JetBrains.Build;
-using JetBrains.Util;
 
 namespace JetBrains.CommandLine.DupFinder
 {
