@@ -273,7 +273,7 @@ namespace JetBrains.ReSharper.Psi.CSharp.Impl
   /// </summary>
   public sealed class ReferenceExpression : CompositeElement, IReferenceExpression, IReference
   {
-    internal string Name;
+    internal string Name { get; set; }
 
     public IReference Reference => this;
 

@@ -441,14 +441,14 @@ namespace JetBrains.ReSharper.Psi.Impl
   public abstract class TreeElement : ITreeNode
   {
     private UserDataHolder myUserData;
-    internal CompositeElement Parent;
-    internal TreeElement Next;
+    internal CompositeElement Parent { get; set; }
+    internal TreeElement Next { get; set; }
     /// <summary>
     /// Set on trivia leaves and on the nodes of structured trivia (directives, doc comments,
     /// skipped tokens).
     /// </summary>
-    internal bool IsTrivia;
-    internal int Length;
+    internal bool IsTrivia { get; set; }
+    internal int Length { get; set; }
 
     public abstract ITreeNode FirstChild { get; }
     public ITreeNode NextSibling => Next;
@@ -553,7 +553,7 @@ namespace JetBrains.ReSharper.Psi.Impl
   public class CompositeElement : TreeElement
   {
     private TreeElement myFirstChild;
-    internal string Kind;
+    internal string Kind { get; set; }
 
     public override ITreeNode FirstChild => myFirstChild;
 
@@ -646,9 +646,9 @@ namespace JetBrains.ReSharper.Psi.Impl
 
     private sealed class Part
     {
-      public List<TreeElement> Leading = new List<TreeElement>();
-      public TreeElement Node;
-      public List<TreeElement> Trailing = new List<TreeElement>();
+      public List<TreeElement> Leading { get; set; } = new List<TreeElement>();
+      public TreeElement Node { get; set; }
+      public List<TreeElement> Trailing { get; set; } = new List<TreeElement>();
     }
 
     protected abstract TokenNodeType GetTokenType(int rawKind);

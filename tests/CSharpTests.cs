@@ -26,8 +26,10 @@ namespace JetBrains.CommandLine.DupFinder.Tests
   /// </summary>
   public sealed class Frag
   {
-    public string File, Text;
-    public int LineStart, LineEnd;
+    public string File { get; set; }
+    public string Text { get; set; }
+    public int LineStart { get; set; }
+    public int LineEnd { get; set; }
   }
 
   /// <summary>
@@ -35,9 +37,9 @@ namespace JetBrains.CommandLine.DupFinder.Tests
   /// </summary>
   public sealed class Report
   {
-    public string Output;
-    public XElement Root;
-    public List<Frag[]> Duplicates;
+    public string Output { get; set; }
+    public XElement Root { get; set; }
+    public List<Frag[]> Duplicates { get; set; }
 
     public static Report Of(string folder, params string[] args)
     {
@@ -266,7 +268,7 @@ namespace JetBrains.CommandLine.DupFinder.Tests
 
     internal sealed class Recorder : ILogger
     {
-      public readonly List<string> Messages = new List<string>();
+      public List<string> Messages { get; } = new List<string>();
       public bool IsEnabled(LoggingLevel level) => true;
       public void Log(LogEvent logEvent) => Messages.Add(logEvent.Message);
     }
