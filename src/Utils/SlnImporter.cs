@@ -8,7 +8,6 @@ using JetBrains.ProjectModel.ProjectsHost;
 using JetBrains.ProjectModel.ProjectsHost.Impl;
 using JetBrains.ProjectModel.Update;
 using JetBrains.Util;
-using JetBrains.Util.Special;
 
 namespace JetBrains.CommandLine.DupFinder.Utils
 {

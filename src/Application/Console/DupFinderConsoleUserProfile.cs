@@ -1,9 +1,6 @@
 using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.Application.Components;
-using JetBrains.Application.Environment.ProductInfo;
-using JetBrains.Application.Settings;
 using JetBrains.Application.Threading;
-using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.ProjectsHost;
 using JetBrains.ProjectModel.ProjectsHost.SolutionHost;
