@@ -34,7 +34,7 @@ namespace JetBrains.CommandLine.DupFinder.Tests
     private static (ProductHomeDirArtifact, string) Home()
     {
       var launcher = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "dupfinder.sh"));
-      var folder = ProgramRun.MakeFolder("ReSharperAutomationTools/src/DuplicatesFinder/_Core/dupfinder.sh", launcher);
+      var folder = ProgramRun.MakeFolder(DuplicatesFinderSubplatformName.Name.RelativePath + "/_Core/dupfinder.sh", launcher);
       return (new ProductHomeDirArtifact(FileSystemPath.Parse(folder)), launcher);
     }
 
