@@ -250,7 +250,7 @@ namespace JetBrains.CommandLine.DupFinder.Library.CSharp
         else if (!token.GetTokenType().IsWhitespace)
           break;
       }
-      return comment.ToString();
+      return comment.ToString().TrimEnd();
     }
 
     /// <summary>

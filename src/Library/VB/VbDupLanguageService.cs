@@ -217,7 +217,7 @@ namespace JetBrains.CommandLine.DupFinder.Library.VB
         else if (!IsWhitespace(node))
           break;
       }
-      return comment.ToString();
+      return comment.ToString().TrimEnd();
     }
 
     private static bool IsWhitespace(ITreeNode node)
