@@ -12,6 +12,7 @@ using JetBrains.CommandLine.DupFinder.Library.Hasher;
 using JetBrains.CommandLine.DupFinder.Library.Util;
 using JetBrains.ReSharper.Psi;
 using JetBrains.ReSharper.Psi.CSharp;
+using JetBrains.ReSharper.Psi.CSharp.Tree;
 using JetBrains.ReSharper.Psi.Tree;
 using JetBrains.ReSharper.Psi.VB;
 using JetBrains.Text;
@@ -336,6 +337,23 @@ namespace JetBrains.CommandLine.DupFinder.Tests
     {
       public bool Equals(Fragment x, Fragment y) => x.Range.Length == y.Range.Length;
       public int GetHashCode(Fragment f) => f.Range.Length;
+    }
+
+    /// <summary>
+    /// The two blocks share the first hash but not the second, so they are no copies.
+    /// </summary>
+    [Fact]
+    public void CopiesOfOneFirstHashAreSplitByTheSecond()
+    {
+      var text = "class C { void A() { f(131, (160)); } void B() { f(145, (76)); } }";
+      var blocks = new List<IBlock>();
+      new RecursiveElementProcessor<IBlock>(blocks.Add).Process(Parse(CSharpLanguage.Instance, text));
+      var service = LanguageManager.Instance.TryGetService<IDupLanguageService>(CSharpLanguage.Instance);
+      int Hash(int multiplier, ITreeNode node) => new StdHashFunction(new StdHashSettings { ChildHashMultiplier = multiplier }).GetHash(service, node);
+      Assert.Equal(Hash(31, blocks[0]), Hash(31, blocks[1]));
+      Assert.NotEqual(Hash(5, blocks[0]), Hash(5, blocks[1]));
+      Assert.Empty(Report.Of(ProgramRun.MakeFolder("a.cs", text), "--discard-cost=5", ".").Duplicates);
+      Assert.Single(Report.Of(ProgramRun.MakeFolder("a.cs", text.Replace("145, (76)", "131, (160)")), "--discard-cost=5", ".").Duplicates);
     }
 
     [Fact]
