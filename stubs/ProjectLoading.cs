@@ -43,8 +43,6 @@ namespace JetBrains.ProjectModel.BuildTools
       myInstance = instance;
     }
 
-    public Version Version => myInstance.Version;
-
     public FileSystemPath Directory => FileSystemPath.Parse(myInstance.MSBuildPath);
 
     /// <summary>

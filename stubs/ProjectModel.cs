@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using JetBrains.Application.Threading;
-using JetBrains.DataFlow;
 using JetBrains.ProjectModel.ProjectsHost;
 using JetBrains.ProjectModel.ProjectsHost.MsBuild;
 using JetBrains.ProjectModel.Tasks;
@@ -78,8 +77,6 @@ namespace JetBrains.ProjectModel
 
   public interface IBuildTool
   {
-    Version Version { get; }
-
     /// <summary>
     /// The folder that holds its MSBuild.
     /// </summary>
@@ -92,8 +89,6 @@ namespace JetBrains.ProjectModel
   public interface ISolutionToolset
   {
     IBuildTool CurrentBuildTool { get; }
-
-    ISimpleSignal Changed { get; }
   }
 
   /// <summary>
@@ -102,14 +97,7 @@ namespace JetBrains.ProjectModel
   [SolutionInstanceComponent]
   public class DefaultSolutionToolsetStub : ISolutionToolset
   {
-    public DefaultSolutionToolsetStub(Lifetime lifetime)
-    {
-      Changed = new SimpleSignal(lifetime, "DefaultSolutionToolsetStub::Changed");
-    }
-
     public IBuildTool CurrentBuildTool => null;
-
-    public ISimpleSignal Changed { get; }
   }
 }
 
