@@ -215,7 +215,7 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util
         var (property, option) = options.FirstOrDefault(o => o.Option.Key == parameter.Key || o.Option.ShortKey == parameter.Key);
         if (property == null)
           return Fail("Unknown option: {0}", parameter.Key);
-        if (!TryBind(property, parameter.Value, repeated.Add(property) ? null : (string[]) property.GetValue(SettingsRaw)))
+        if (!TryBind(property, parameter.Value, !repeated.Add(property)))
           return Fail("Invalid value '{0}' of option {1}", parameter.Value, parameter.Key);
       }
 
@@ -258,7 +258,7 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util
     /// A key alone sets a bool to true; an array option adds to the values given before it on the
     /// command line.
     /// </summary>
-    private bool TryBind(PropertyInfo property, string value, string[] previous)
+    private bool TryBind(PropertyInfo property, string value, bool repeated)
     {
       var type = property.PropertyType;
       if (value == null)
@@ -271,7 +271,8 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util
       if (type == typeof(string[]))
       {
         var values = value.Split(';', StringSplitOptions.RemoveEmptyEntries);
-        property.SetValue(SettingsRaw, (previous ?? EmptyArray<string>.Instance).Concat(values).ToArray());
+        var previous = repeated ? (string[]) property.GetValue(SettingsRaw) : EmptyArray<string>.Instance;
+        property.SetValue(SettingsRaw, previous.Concat(values).ToArray());
         return true;
       }
       try

@@ -63,7 +63,7 @@ namespace JetBrains.CommandLine.DupFinder.Tests
     public void ConfigCreateWritesTheBoundOptionsAndConfigReadsThemBack()
     {
       var folder = ProgramRun.MakeFolder("a.cs", Source);
-      var create = ProgramRun.Run(folder, "--config-create=options.xml", "--discard-cost=12", "--discard-literals", "--discard-types=false",
+      var create = ProgramRun.Run(folder, "--config-create=options.xml", "--discard-cost=5", "--discard-cost=12", "--discard-literals", "--discard-types=false",
                                   "--verbosity=warn", "-e=x.cs;y.cs", "--exclude=z.cs", "-o=out.xml");
       Assert.Equal(0, create.ExitCode);
       var options = XDocument.Load(Path.Combine(folder, "options.xml")).Root;
