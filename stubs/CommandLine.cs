@@ -49,7 +49,7 @@ namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.Console.Util.Opt
     {
       if (StringUtil.IsEmpty(path) || path.IndexOfAny(ourInvalidPathChars) >= 0)
         return FileSystemPath.Empty;
-      var normalized = path.Replace('\\', '/');
+      var normalized = FileSystemPath.Normalize(path);
       return Path.IsPathRooted(normalized) ? FileSystemPath.TryParse(normalized) : FileSystemPath.TryParse(Path.Combine(folder.FullPath, normalized));
     }
 

@@ -45,35 +45,19 @@ namespace JetBrains.DataFlow
     }
   }
 
-  public interface ISimpleSignal
-  {
-    void Advise(Lifetime lifetime, Action handler);
-    void Fire();
-  }
+  public interface ISimpleSignal { }
 
+  /// <summary>
+  /// A named signal of a lifetime; nothing in the program listens to or fires one.
+  /// </summary>
   public class SimpleSignal : ISimpleSignal
   {
-    private readonly List<Action> myHandlers = new List<Action>();
-
     public SimpleSignal(Lifetime lifetime, string name)
     {
       Name = name;
-      lifetime.OnTermination(myHandlers.Clear);
     }
 
     public string Name { get; }
-
-    public void Advise(Lifetime lifetime, Action handler)
-    {
-      myHandlers.Add(handler);
-      lifetime.OnTermination(() => myHandlers.Remove(handler));
-    }
-
-    public void Fire()
-    {
-      foreach (var handler in myHandlers.ToArray())
-        handler();
-    }
   }
 }
 
@@ -229,8 +213,6 @@ namespace JetBrains.Application.Components
     /// The classes whose zone requirements are all active.
     /// </summary>
     public IReadOnlyList<Type> LoadedTypes { get; }
-
-    public IReadOnlyCollection<Type> ActiveZones => myActiveZones;
 
     public bool IsZoneActive(Type zone)
     {

@@ -52,8 +52,6 @@ namespace JetBrains.Util
 
     public bool IsEmpty => FullPath.Length == 0;
 
-    public bool IsAbsolute => Path.IsPathRooted(FullPath);
-
     public bool ExistsFile => !IsEmpty && File.Exists(FullPath);
 
     public bool ExistsDirectory => !IsEmpty && System.IO.Directory.Exists(FullPath);
