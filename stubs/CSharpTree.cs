@@ -358,6 +358,10 @@ namespace JetBrains.ReSharper.Psi.CSharp.Impl
       var groups = Group<SyntaxNode>(node, "Modifiers", () => new ModifiersList { Kind = "ModifiersList" });
       if (node is BaseTypeDeclarationSyntax type && !type.OpenBraceToken.IsKind(SyntaxKind.None))
         groups = groups.Append((type.OpenBraceToken, type.CloseBraceToken, new CompositeElement { Kind = ClassBody }));
+      // The foreach and catch variables are tokens of their statement.
+      var local = node is ForEachStatementSyntax forEach ? forEach.Identifier : (node as CatchDeclarationSyntax)?.Identifier ?? default;
+      if (!local.IsKind(SyntaxKind.None))
+        groups = groups.Append((local, local, new LocalVariableDeclaration { Kind = "LocalVariableDeclaration", DeclaredName = local.ValueText }));
       return groups;
     }
 
@@ -380,14 +384,16 @@ namespace JetBrains.ReSharper.Psi.CSharp.Impl
         case CastExpressionSyntax _: return new CastExpression();
         case LiteralExpressionSyntax _: return new LiteralExpression();
         case LocalDeclarationStatementSyntax _: return new DeclarationStatement();
-        case VariableDeclaratorSyntax v when v.Parent?.Parent is BaseFieldDeclarationSyntax:
+        case VariableDeclaratorSyntax v when v.Parent?.Parent is FieldDeclarationSyntax:
           return new FieldDeclaration { DeclaredName = v.Identifier.ValueText };
-        case VariableDeclaratorSyntax v: return new LocalVariableDeclaration { DeclaredName = v.Identifier.ValueText };
+        case VariableDeclaratorSyntax v when !(v.Parent?.Parent is EventFieldDeclarationSyntax):
+          return new LocalVariableDeclaration { DeclaredName = v.Identifier.ValueText };
+        case SingleVariableDesignationSyntax d: return new LocalVariableDeclaration { DeclaredName = d.Identifier.ValueText };
         case ParameterSyntax p: return new ParameterDeclaration { DeclaredName = p.Identifier.ValueText };
         case AttributeListSyntax _: return new AttributeSectionList();
         case TypeSyntax t when IsTypeUsage(t): return CreateTypeUsage(t, IsDeclared(t));
         case SimpleNameSyntax s when IsReference(s): return new ReferenceExpression { Name = s.Identifier.ValueText };
-        default: return new CompositeElement();
+        default: return CreateElement(node);
       }
     }
 

@@ -610,6 +610,12 @@ namespace JetBrains.ReSharper.Psi.Impl
     }
   }
 
+  /// <summary>
+  /// A node of a Roslyn syntax class that no tree interface stands for: each syntax class gives
+  /// the node a runtime class of its own.
+  /// </summary>
+  public sealed class SyntaxElement<TSyntax> : CompositeElement where TSyntax : SyntaxNode { }
+
   public sealed class PsiFile : CompositeElement, IFile
   {
     private readonly PsiLanguageType myLanguage;
@@ -643,6 +649,7 @@ namespace JetBrains.ReSharper.Psi.Impl
   internal abstract class RoslynTreeBuilder
   {
     private static readonly ConcurrentDictionary<(Type, string), PropertyInfo> ourProperties = new ConcurrentDictionary<(Type, string), PropertyInfo>();
+    private static readonly ConcurrentDictionary<Type, Type> ourElementTypes = new ConcurrentDictionary<Type, Type>();
 
     private sealed class Part
     {
@@ -664,6 +671,23 @@ namespace JetBrains.ReSharper.Psi.Impl
     /// Runs of the node's children, from First to Last, that a new synthetic node groups.
     /// </summary>
     protected abstract IEnumerable<(SyntaxNodeOrToken First, SyntaxNodeOrToken Last, CompositeElement Node)> Groups(SyntaxNode node);
+
+    /// <summary>
+    /// True for a group that keeps the trivia before its first child, from the first that is not
+    /// whitespace.
+    /// </summary>
+    protected virtual bool KeepsLeadingTrivia(CompositeElement group)
+    {
+      return false;
+    }
+
+    /// <summary>
+    /// A new node of the class that stands for the Roslyn node's syntax class.
+    /// </summary>
+    protected static CompositeElement CreateElement(SyntaxNode node)
+    {
+      return (CompositeElement) Activator.CreateInstance(ourElementTypes.GetOrAdd(node.GetType(), t => typeof(SyntaxElement<>).MakeGenericType(t)));
+    }
 
     public PsiFile Build(SyntaxNode root)
     {
@@ -697,13 +721,13 @@ namespace JetBrains.ReSharper.Psi.Impl
         .OrderByDescending(g => g.Start);
       foreach (var group in groups)
       {
-        var grouped = Compose(group.Node, parts.GetRange(group.Start, group.End - group.Start + 1), false);
+        var grouped = Compose(group.Node, parts.GetRange(group.Start, group.End - group.Start + 1), false, KeepsLeadingTrivia(group.Node));
         parts.RemoveRange(group.Start, group.End - group.Start + 1);
         parts.Insert(group.Start, grouped);
       }
       var element = Create(node);
       element.Kind = element.Kind ?? GetKindName(node.RawKind);
-      return Compose(element, parts, keepEdges);
+      return Compose(element, parts, keepEdges, false);
     }
 
     private Part BuildToken(SyntaxToken token)
@@ -732,9 +756,10 @@ namespace JetBrains.ReSharper.Psi.Impl
 
     /// <summary>
     /// Makes the parts the children of the node, but for the trivia before its first and after
-    /// its last text that is not trivia, which the node hands up unless it keeps its edges.
+    /// its last text that is not trivia, which the node hands up unless it keeps its edges; one that
+    /// keeps its leading trivia hands up only the whitespace before them.
     /// </summary>
-    private static Part Compose(CompositeElement node, IEnumerable<Part> parts, bool keepEdges)
+    private static Part Compose(CompositeElement node, IEnumerable<Part> parts, bool keepEdges, bool keepLeading)
     {
       var items = new List<TreeElement>();
       foreach (var part in parts)
@@ -744,7 +769,7 @@ namespace JetBrains.ReSharper.Psi.Impl
           items.Add(part.Node);
         items.AddRange(part.Trailing);
       }
-      var first = items.FindIndex(e => !e.IsTrivia && e.Length > 0);
+      var first = items.FindIndex(e => (!e.IsTrivia || keepLeading && !(e is Whitespace)) && e.Length > 0);
       var last = items.FindLastIndex(e => !e.IsTrivia && e.Length > 0);
       var result = new Part { Node = node };
       var children = new List<TreeElement>();

@@ -251,6 +251,14 @@ namespace JetBrains.ReSharper.Psi.VB.Impl
         .Concat(Group<StatementSyntax>(node, "Statements", () => new Block { Kind = "Block" }));
     }
 
+    /// <summary>
+    /// The trivia before a block's first statement, a #Region among them, belong inside it.
+    /// </summary>
+    protected override bool KeepsLeadingTrivia(CompositeElement group)
+    {
+      return group is Block;
+    }
+
     protected override CompositeElement Create(SyntaxNode node)
     {
       switch (node)
@@ -270,7 +278,10 @@ namespace JetBrains.ReSharper.Psi.VB.Impl
         case CastExpressionSyntax _: return new CastExpression();
         case PredefinedCastExpressionSyntax _: return new CastExpression();
         case LocalDeclarationStatementSyntax _: return new LocalDeclarationStatement();
-        case ModifiedIdentifierSyntax m when m.Parent?.Parent is LocalDeclarationStatementSyntax: return new LocalVariableDeclaration();
+        case ModifiedIdentifierSyntax m when m.Parent?.Parent is LocalDeclarationStatementSyntax || m.Parent?.Parent is UsingStatementSyntax ||
+                                              m.Parent?.Parent is ForStatementSyntax || m.Parent?.Parent is ForEachStatementSyntax:
+          return new LocalVariableDeclaration();
+        case IdentifierNameSyntax i when i.Parent is CatchStatementSyntax c && c.IdentifierName == i: return new LocalVariableDeclaration();
         case ParameterSyntax _: return new VBParameterDeclaration();
         case LiteralExpressionSyntax _: return new VBLiteralExpression();
         case AttributeListSyntax _: return new AttributeList();
@@ -278,7 +289,7 @@ namespace JetBrains.ReSharper.Psi.VB.Impl
           return n.Parent is SimpleAsClauseSyntax
             ? new UserDeclaredTypeUsage { QualifiedName = n.ToString() }
             : (CompositeElement) new UserTypeUsage { QualifiedName = n.ToString() };
-        default: return new CompositeElement();
+        default: return CreateElement(node);
       }
     }
   }

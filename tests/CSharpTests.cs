@@ -134,6 +134,11 @@ namespace JetBrains.CommandLine.DupFinder.Tests
       Assert.True(int.Parse(statistics.Element("CodebaseCost").Value) > 4 * costs.Max());
 
       Assert.Empty(Report.Of(ProgramRun.MakeFolder("one.cs", Class("First", Method("Compute")), "four.cs", Alone), ".").Duplicates);
+
+      // Nodes of different kinds with the same tokens hash apart.
+      var increments = "    int M(int[] a, bool done)\n    {\n      a[i++] = 10; a[i++] = 20; a[i++] = 30; a[i++] = 40; a[i++] = 50; if (!done) return i;\n    }";
+      var other = increments.Replace("i++", "++i").Replace("!done", "done!");
+      Assert.Empty(Report.Of(ProgramRun.MakeFolder("one.cs", Class("First", increments), "two.cs", Class("Second", other)), ".").Duplicates);
     }
 
     [Fact]
@@ -154,15 +159,18 @@ namespace JetBrains.CommandLine.DupFinder.Tests
     [Theory]
     [InlineData("--discard-literals", "Send(\"alpha\", 1); Send(\"beta\", 2); Send(\"gamma\", 3); Send(\"delta\", 4); Send(\"eps\", 5); Send(\"zeta\", 6);",
                 "Send(\"one\", 7); Send(\"two\", 8); Send(\"three\", 9); Send(\"four\", 10); Send(\"five\", 11); Send(\"six\", 12);")]
-    [InlineData("--discard-local-vars", "var first = Load(); var second = first + 1; var third = second * first; Save(first, second, third); Save(third, first, second);",
-                "var a = Load(); var b = a + 1; var c = b * a; Save(a, b, c); Save(c, a, b);")]
+    [InlineData("--discard-local-vars", "var first = Load(); var second = first + 1; var third = second * first; Save(first, second, third); Save(third, first, second); " +
+                "foreach (var item in Items()) Save(item, item); try { Load(); } catch (Exception error) { Save(error, error); } Parse(first, out var parsed); Save(parsed, parsed);",
+                "var a = Load(); var b = a + 1; var c = b * a; Save(a, b, c); Save(c, a, b); " +
+                "foreach (var element in Items()) Save(element, element); try { Load(); } catch (Exception e) { Save(e, e); } Parse(a, out var result); Save(result, result);")]
     [InlineData("--discard-fields", "myCount = myCount + 1; myName = myName + myCount; Save(myName, myCount, myName.Length); Save(myCount, myName);",
-                "myTotal = myTotal + 1; myLabel = myLabel + myTotal; Save(myLabel, myTotal, myLabel.Length); Save(myTotal, myLabel);")]
+                "myTotal = myTotal + 1; myLabel = myLabel + myTotal; Save(myLabel, myTotal, myLabel.Length); Save(myTotal, myLabel);",
+                "Changed?.Invoke(this, EventArgs.Empty); Changed?.Invoke(null, EventArgs.Empty); Save(Changed, myCount, Changed == null);")]
     [InlineData("--discard-types", "Alpha item = new Alpha(1, 2); Beta other = new Beta(item, 3); Gamma third = new Gamma(other, item); Save(new Alpha(4, 5), new Beta(third, 6));",
                 "One item = new One(1, 2); Two other = new Two(item, 3); Three third = new Three(other, item); Save(new One(4, 5), new Two(third, 6));")]
     [InlineData("--normalize-types", "System.Text.StringBuilder first = new System.Text.StringBuilder(16); System.Collections.Generic.List<int> second = new System.Collections.Generic.List<int>(first.Length); System.Text.StringBuilder third = new System.Text.StringBuilder(second.Count); System.Collections.Generic.List<int> fourth = new System.Collections.Generic.List<int>(third.Length);",
                 "StringBuilder first = new StringBuilder(16); List<int> second = new List<int>(first.Length); StringBuilder third = new StringBuilder(second.Count); List<int> fourth = new List<int>(third.Length);")]
-    public void HashOptionsMatchCopiesThatDifferInWhatTheyDiscard(string option, string body1, string body2)
+    public void HashOptionsMatchCopiesThatDifferInWhatTheyDiscard(string option, string body1, string body2, string eventUse = null)
     {
       string Copy(string name, string fields, string body) => Class(name, "    int " + fields + ";\n    public void Run()\n    {\n      " + body + "\n    }");
       var folder = ProgramRun.MakeFolder("a.cs", Copy("A", "myCount, myName", body1), "b.cs", Copy("B", "myTotal, myLabel", body2));
@@ -170,6 +178,11 @@ namespace JetBrains.CommandLine.DupFinder.Tests
       var report = Report.Of(folder, option, ".");
       Assert.Equal(new[] { "a.cs", "b.cs" }, report.Duplicates.First().Select(f => f.File));
       Assert.Contains(body2, report.Duplicates.First()[1].Text);
+      if (eventUse == null)
+        return;
+      // Copies that differ in the name of an event, which is no field, stay apart.
+      string Events(string type, string name) => Copy(type, "myCount;\n    public event EventHandler " + name, eventUse.Replace("Changed", name));
+      Assert.Empty(Report.Of(ProgramRun.MakeFolder("a.cs", Events("A", "Changed"), "b.cs", Events("B", "Updated")), option, ".").Duplicates);
     }
 
     [Fact]
@@ -254,7 +267,7 @@ namespace JetBrains.CommandLine.DupFinder.Tests
       Assert.StartsWith("> PsiFile ", lines[0]);
       Assert.Equal("ClassDeclaration 18 ClassDeclaration", lines[1]);
       Assert.Contains("      Block 8 Block", lines);
-      Assert.Contains("        CompositeElement 5 ReturnStatement", lines);
+      Assert.Contains("        SyntaxElement`1 5 ReturnStatement", lines);
       Assert.Contains("          TokenElement 1 return", lines);
       Assert.DoesNotContain(lines, l => l.Contains("Whitespace"));
 
