@@ -5,8 +5,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
-using Microsoft.Extensions.FileSystemGlobbing;
 
 namespace JetBrains.Annotations
 {
@@ -168,7 +169,9 @@ namespace JetBrains.Util
   }
 
   /// <summary>
-  /// Finds files under a root by Ant-like masks; backslashes in masks are separators.
+  /// Finds files under a root by Ant-like masks; backslashes in masks are separators. `**` stands
+  /// for any run of folders, `*` for any part of a name and `?` for one character of it; a mask
+  /// that names a folder takes every file below it, and a rooted mask is matched from its own root.
   /// </summary>
   public class DirectoryScanner
   {
@@ -177,12 +180,46 @@ namespace JetBrains.Util
 
     public IEnumerable<FileSystemPath> FindFiles(FileSystemPath root, bool caseSensitive)
     {
-      var matcher = new Matcher(caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
-      foreach (var pattern in IncludePatterns ?? EmptyArray<string>.Instance)
-        matcher.AddInclude(FileSystemPath.Normalize(pattern));
-      foreach (var pattern in ExcludePatterns ?? EmptyArray<string>.Instance)
-        matcher.AddExclude(FileSystemPath.Normalize(pattern));
-      return matcher.GetResultsInFullPath(root.FullPath).Select(FileSystemPath.Parse).ToList();
+      var options = caseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase;
+      var excludes = (ExcludePatterns ?? EmptyArray<string>.Instance).Select(p => ToRegex(Absolute(root, p), options)).ToList();
+      var found = new List<string>();
+      foreach (var pattern in (IncludePatterns ?? EmptyArray<string>.Instance).Select(p => Absolute(root, p)))
+      {
+        // The files are looked for below the folders that the mask names before its first wildcard.
+        var parts = pattern.Split('/');
+        var literal = parts.TakeWhile(s => s.IndexOfAny(new[] { '*', '?' }) < 0).Count();
+        var folder = string.Join("/", parts.Take(Math.Min(literal, parts.Length - 1)));
+        if (folder.Length == 0)
+          folder = "/";
+        if (!Directory.Exists(folder))
+          continue;
+        var include = ToRegex(pattern, options);
+        found.AddRange(Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Where(f => include.IsMatch(f) && !excludes.Any(e => e.IsMatch(f))));
+      }
+      return found.Distinct().Select(FileSystemPath.Parse).ToList();
+    }
+
+    private static string Absolute(FileSystemPath root, string pattern)
+    {
+      return Path.Combine(root.FullPath, FileSystemPath.Normalize(pattern)).TrimEnd('/');
+    }
+
+    /// <summary>
+    /// Matches the full path of a file that the mask names or that is below a folder it names.
+    /// </summary>
+    private static Regex ToRegex(string pattern, RegexOptions options)
+    {
+      var parts = pattern.Split('/');
+      var regex = new StringBuilder("^");
+      for (var i = 0; i < parts.Length; i++)
+      {
+        var last = i == parts.Length - 1;
+        if (parts[i] == "**")
+          regex.Append(last ? ".*" : "(?:[^/]*/)*");
+        else
+          regex.Append(Regex.Escape(parts[i]).Replace(@"\*", "[^/]*").Replace(@"\?", "[^/]")).Append(last ? "" : "/");
+      }
+      return new Regex(regex.Append("(?:/.*)?$").ToString(), options);
     }
   }
 

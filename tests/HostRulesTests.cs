@@ -93,9 +93,16 @@ namespace JetBrains.CommandLine.DupFinder.Tests
     public void MasksIncludeAndExcludeRelativeToTheRoot()
     {
       var folder = ProgramRun.MakeFolder("a.cs", "", "B.CS", "", "sub/c.cs", "", "sub/c.vb", "", "bin/d.cs", "");
-      var scanner = new DirectoryScanner { IncludePatterns = new[] { "**\\*.cs", "sub\\*" }, ExcludePatterns = new[] { "bin/**", "sub\\*.vb" } };
-      var found = scanner.FindFiles(FileSystemPath.Parse(folder), false).Select(p => Path.GetRelativePath(folder, p.FullPath)).OrderBy(p => p, StringComparer.OrdinalIgnoreCase);
-      Assert.Equal(new[] { "a.cs", "B.CS", "sub/c.cs" }, found);
+      string[] Find(string root, string[] includes, params string[] excludes) =>
+        new DirectoryScanner { IncludePatterns = includes, ExcludePatterns = excludes }.FindFiles(FileSystemPath.Parse(root), false)
+          .Select(p => Path.GetRelativePath(folder, p.FullPath)).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToArray();
+      Assert.Equal(new[] { "a.cs", "B.CS", "sub/c.cs" }, Find(folder, new[] { "**\\*.cs", "sub\\*" }, "bin/**", "sub\\*.vb"));
+
+      // A rooted mask is matched from its own root, `?` is one character, and a mask that names a
+      // folder takes the files below it.
+      folder = ProgramRun.MakeFolder("src/a/A.cs", "", "src/a/Bb.cs", "", "src/b/C.cs", "", "lib/x/D.cs", "", "lib/x/Ee.cs", "");
+      Assert.Equal(new[] { "src/a/A.cs", "src/b/C.cs" }, Find(ProgramRun.MakeFolder(), new[] { Path.Combine(folder, "src", "*", "?.cs") }));
+      Assert.Equal(new[] { "lib/x/Ee.cs", "src/a/Bb.cs" }, Find(folder, new[] { "*\\a", "lib" }, "**\\?.cs"));
     }
   }
 }

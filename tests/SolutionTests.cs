@@ -98,11 +98,11 @@ namespace JetBrains.CommandLine.DupFinder.Tests
     [Fact]
     public void ExcludePatternsAreRelativeToTheProjectFolder()
     {
-      var folder = ProgramRun.MakeFolder("P/P.csproj", Sdk(), "P/A.cs", Cs("A"), "P/Keep/K.cs", Cs("K"), "P/Gen/B.cs", Cs("B"), "P/D.cs", Cs("D"));
+      var folder = ProgramRun.MakeFolder("P/P.csproj", Sdk(), "P/A.cs", Cs("A"), "P/Keep/K.cs", Cs("K"), "P/Gen/B.cs", Cs("B"), "P/D.cs", Cs("D"), "P/Sub/S.cs", Cs("S"));
 
-      var run = ProgramRun.Run(folder, "--o=report.xml", "--exclude=Gen/*.cs;D.cs", "P/P.csproj");
+      var run = ProgramRun.Run(folder, "--o=report.xml", "--exclude=Gen/*.cs;D.cs;Sub", "P/P.csproj");
       Assert.Equal(0, run.ExitCode);
-      Assert.Contains("' excluding: Gen/*.cs;D.cs.", run.Output);
+      Assert.Contains("' excluding: Gen/*.cs;D.cs;Sub.", run.Output);
       Assert.Contains("2 files found to analyze.", run.Output);
       Assert.Equal(new[] { "P/A.cs", "P/Keep/K.cs" }, ReportedFiles(folder));
     }
