@@ -93,8 +93,9 @@ namespace JetBrains.ProjectModel.ProjectsHost.Impl
 
     /// <summary>
     /// One change a project of the solution (solution folders included). An existing project file
-    /// is evaluated with the global properties of the container's MSBuild user profiles; one that
-    /// can't be is logged and gets no descriptor, as does a solution folder or a missing file.
+    /// is evaluated with the global properties of the container's MSBuild user profiles, and those
+    /// that MSBuild defines for the projects of a solution; one that can't be is logged and gets no
+    /// descriptor, as does a solution folder or a missing file.
     /// </summary>
     public IList<ProjectHostChange> CreateProjectDescriptors(FileSystemPath path, IComponentContainer solutionContainer)
     {
@@ -111,6 +112,12 @@ namespace JetBrains.ProjectModel.ProjectsHost.Impl
       IReadOnlyList<ProjectMark> marks;
       if (string.Equals(path.ExtensionWithDot, ".sln", StringComparison.OrdinalIgnoreCase))
       {
+        var name = System.IO.Path.GetFileNameWithoutExtension(path.FullPath);
+        globalProperties.TryAdd("SolutionDir", path.Directory.FullPath + System.IO.Path.DirectorySeparatorChar);
+        globalProperties.TryAdd("SolutionPath", path.FullPath);
+        globalProperties.TryAdd("SolutionName", name);
+        globalProperties.TryAdd("SolutionFileName", name + path.ExtensionWithDot);
+        globalProperties.TryAdd("SolutionExt", path.ExtensionWithDot);
         try
         {
           marks = MsBuildReader.ReadSolution(path);
@@ -173,23 +180,34 @@ namespace JetBrains.ProjectModel.ProjectsHost.Impl
         .ToList();
     }
 
+    /// <summary>
+    /// A project of several target frameworks is evaluated once for each, and each file gets the
+    /// build actions of every evaluation that holds it.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static IProjectDescriptor ReadProject(FileSystemPath path, IDictionary<string, string> globalProperties)
     {
       using (var collection = new Microsoft.Build.Evaluation.ProjectCollection(globalProperties))
       {
-        var project = collection.LoadProject(path.FullPath);
-        var targetFramework = project.GetPropertyValue("TargetFramework");
-        var fileItemTypes = new HashSet<string>(ourFileItemTypes, StringComparer.OrdinalIgnoreCase);
-        fileItemTypes.UnionWith(project.GetItems("AvailableItemName").Select(i => i.EvaluatedInclude));
+        var outer = collection.LoadProject(path.FullPath);
+        var frameworks = outer.GetPropertyValue("TargetFramework").Length > 0 ? new string[0]
+          : outer.GetPropertyValue("TargetFrameworks").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var projects = frameworks.Length == 0 ? new[] { outer } : frameworks.Select(framework =>
+          collection.LoadProject(path.FullPath, new Dictionary<string, string>(globalProperties) { ["TargetFramework"] = framework }, null)).ToArray();
 
         var files = new Dictionary<FileSystemPath, ProjectFileDescriptor>();
-        foreach (var item in project.Items.Where(i => fileItemTypes.Contains(i.ItemType)))
+        foreach (var project in projects)
         {
-          var location = FileSystemPath.Parse(item.GetMetadataValue("FullPath"));
-          if (!files.TryGetValue(location, out var file))
-            files.Add(location, file = new ProjectFileDescriptor(location));
-          file.Properties.AddBuildAction(targetFramework, new BuildAction(item.ItemType));
+          var targetFramework = project.GetPropertyValue("TargetFramework");
+          var fileItemTypes = new HashSet<string>(ourFileItemTypes, StringComparer.OrdinalIgnoreCase);
+          fileItemTypes.UnionWith(project.GetItems("AvailableItemName").Select(i => i.EvaluatedInclude));
+          foreach (var item in project.Items.Where(i => fileItemTypes.Contains(i.ItemType)))
+          {
+            var location = FileSystemPath.Parse(item.GetMetadataValue("FullPath"));
+            if (!files.TryGetValue(location, out var file))
+              files.Add(location, file = new ProjectFileDescriptor(location));
+            file.Properties.AddBuildAction(targetFramework, new BuildAction(item.ItemType));
+          }
         }
         return new ProjectDescriptor(path, files.Values.ToList<IProjectItemDescriptor>());
       }

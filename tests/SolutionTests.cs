@@ -50,7 +50,7 @@ namespace JetBrains.CommandLine.DupFinder.Tests
       var folder = ProgramRun.MakeFolder(
         "All.sln", Sln(CsProject, "Cs", "Cs\\Cs.csproj", CsProject, "Cs2", "Cs2\\Cs2.csproj", VbProject, "Vb", "Vb\\Vb.vbproj", SolutionFolder, "Docs", "Docs"),
         "Cs/Cs.csproj", Sdk("<Compile Remove=\"Content.cs\" /><Content Include=\"Content.cs\" />"), "Cs/A.cs", Cs("A"), "Cs/Content.cs", Cs("C"),
-        "Cs2/Cs2.csproj", Sdk("<Compile Include=\"..\\Cs\\A.cs\" />"), "Cs2/B.cs", Cs("B"),
+        "Cs2/Cs2.csproj", Sdk("<Compile Include=\"..\\Cs\\A.cs;$(SolutionDir)Shared\\S.cs\" />"), "Cs2/B.cs", Cs("B"), "Shared/S.cs", Cs("S"),
         "Vb/Vb.vbproj", ClassicVb, "Vb/Sub/One.vb", Vb("One"), "Vb/Sub/Two.vb", Vb("Two"), "Vb/Other/Three.vb", Vb("Three"),
         "Docs/D.cs", Cs("D"));
 
@@ -58,21 +58,26 @@ namespace JetBrains.CommandLine.DupFinder.Tests
       Assert.Equal(0, run.ExitCode);
       Assert.Contains("  from project '" + Path.Combine(folder, "All.sln") + "'.", run.Output);
       // A.cs is in both C# projects and counts once.
-      Assert.Contains("4 files found to analyze.", run.Output);
+      Assert.Contains("5 files found to analyze.", run.Output);
       Assert.DoesNotContain("ERROR", run.Output);
-      Assert.Equal(new[] { "Cs/A.cs", "Cs2/B.cs", "Vb/Sub/One.vb", "Vb/Sub/Two.vb" }, ReportedFiles(folder));
+      Assert.Equal(new[] { "Cs/A.cs", "Cs2/B.cs", "Shared/S.cs", "Vb/Sub/One.vb", "Vb/Sub/Two.vb" }, ReportedFiles(folder));
     }
 
+    /// <summary>
+    /// A project of several target frameworks gives the files of each.
+    /// </summary>
     [Fact]
     public void ProjectAloneIsASolutionOfOne()
     {
-      var folder = ProgramRun.MakeFolder("P/P.csproj", Sdk(), "P/A.cs", Cs("A"), "P/Deep/B.cs", Cs("B"), "Other.cs", Cs("O"));
+      var project = "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFrameworks>net8.0;net10.0</TargetFrameworks></PropertyGroup><ItemGroup>" +
+                    "<Compile Remove=\"N8/**\" /><Compile Include=\"N8/N.cs\" Condition=\"'$(TargetFramework)' == 'net8.0'\" /></ItemGroup></Project>";
+      var folder = ProgramRun.MakeFolder("P/P.csproj", project, "P/A.cs", Cs("A"), "P/Deep/B.cs", Cs("B"), "P/N8/N.cs", Cs("N"), "Other.cs", Cs("O"));
 
       var run = ProgramRun.Run(folder, "--o=report.xml", "P/P.csproj");
       Assert.Equal(0, run.ExitCode);
       Assert.Contains("  from project '" + Path.Combine(folder, "P", "P.csproj") + "'.", run.Output);
-      Assert.Contains("2 files found to analyze.", run.Output);
-      Assert.Equal(new[] { "P/A.cs", "P/Deep/B.cs" }, ReportedFiles(folder));
+      Assert.Contains("3 files found to analyze.", run.Output);
+      Assert.Equal(new[] { "P/A.cs", "P/Deep/B.cs", "P/N8/N.cs" }, ReportedFiles(folder));
     }
 
     [Fact]
