@@ -359,7 +359,7 @@ namespace JetBrains.ReSharper.Psi.CSharp.Impl
       if (node is BaseTypeDeclarationSyntax type && !type.OpenBraceToken.IsKind(SyntaxKind.None))
         groups = groups.Append((type.OpenBraceToken, type.CloseBraceToken, new CompositeElement { Kind = ClassBody }));
       // The foreach and catch variables are tokens of their statement.
-      var local = node is ForEachStatementSyntax forEach ? forEach.Identifier : (node as CatchDeclarationSyntax)?.Identifier ?? default;
+      var local = node switch { ForEachStatementSyntax f => f.Identifier, CatchDeclarationSyntax c => c.Identifier, _ => default };
       if (!local.IsKind(SyntaxKind.None))
         groups = groups.Append((local, local, new LocalVariableDeclaration { Kind = "LocalVariableDeclaration", DeclaredName = local.ValueText }));
       return groups;

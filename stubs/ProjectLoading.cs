@@ -110,13 +110,13 @@ namespace JetBrains.ProjectModel.ProjectsHost.Impl
         globalProperties[property.Key] = property.Value;
 
       IReadOnlyList<ProjectMark> marks;
+      var name = System.IO.Path.GetFileNameWithoutExtension(path.FullPath);
       if (string.Equals(path.ExtensionWithDot, ".sln", StringComparison.OrdinalIgnoreCase))
       {
-        var name = System.IO.Path.GetFileNameWithoutExtension(path.FullPath);
         globalProperties.TryAdd("SolutionDir", path.Directory.FullPath + System.IO.Path.DirectorySeparatorChar);
         globalProperties.TryAdd("SolutionPath", path.FullPath);
         globalProperties.TryAdd("SolutionName", name);
-        globalProperties.TryAdd("SolutionFileName", name + path.ExtensionWithDot);
+        globalProperties.TryAdd("SolutionFileName", path.Name);
         globalProperties.TryAdd("SolutionExt", path.ExtensionWithDot);
         try
         {
@@ -129,7 +129,7 @@ namespace JetBrains.ProjectModel.ProjectsHost.Impl
         }
       }
       else
-        marks = new[] { new ProjectMark(System.IO.Path.GetFileNameWithoutExtension(path.FullPath), path, false) };
+        marks = new[] { new ProjectMark(name, path, false) };
 
       var changes = new List<ProjectHostChange>();
       var scheduler = mySchedulerProvider.GetTasksScheduler();

@@ -278,8 +278,8 @@ namespace JetBrains.ReSharper.Psi.VB.Impl
         case CastExpressionSyntax _: return new CastExpression();
         case PredefinedCastExpressionSyntax _: return new CastExpression();
         case LocalDeclarationStatementSyntax _: return new LocalDeclarationStatement();
-        case ModifiedIdentifierSyntax m when m.Parent?.Parent is LocalDeclarationStatementSyntax || m.Parent?.Parent is UsingStatementSyntax ||
-                                              m.Parent?.Parent is ForStatementSyntax || m.Parent?.Parent is ForEachStatementSyntax:
+        case ModifiedIdentifierSyntax m
+          when m.Parent?.Parent is LocalDeclarationStatementSyntax or UsingStatementSyntax or ForStatementSyntax or ForEachStatementSyntax:
           return new LocalVariableDeclaration();
         case IdentifierNameSyntax i when i.Parent is CatchStatementSyntax c && c.IdentifierName == i: return new LocalVariableDeclaration();
         case ParameterSyntax _: return new VBParameterDeclaration();
