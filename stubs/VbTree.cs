@@ -57,6 +57,7 @@ namespace JetBrains.ReSharper.Psi.VB.Parsing
     private static readonly ConcurrentDictionary<int, TokenNodeType> ourTypes = new ConcurrentDictionary<int, TokenNodeType>();
 
     public static readonly TokenNodeType STATIC_KEYWORD = Of((int) SyntaxKind.StaticKeyword);
+    public static readonly TokenNodeType SHARED_KEYWORD = Of((int) SyntaxKind.SharedKeyword);
     public static readonly TokenNodeType LBRACE = Of((int) SyntaxKind.OpenBraceToken);
     public static readonly TokenNodeType RBRACE = Of((int) SyntaxKind.CloseBraceToken);
 

@@ -123,6 +123,11 @@ namespace JetBrains.CommandLine.DupFinder.Tests
       Assert.Contains("5 files found to analyze.", mask.Output);
       var report = mask.Output.Split('\n').Single(l => l.StartsWith("Duplicates report was written to ")).Substring(33).Trim().Trim('"');
       Assert.Equal("DuplicatesReport", XDocument.Load(report).Root.Name.LocalName);
+
+      // The collected files are sorted, so the order of the inputs does not change the run.
+      var cased = ProgramRun.MakeFolder("a.cs", Source, "A.cs", Source);
+      var sorted = ProgramRun.Run(cased, "--o=r.xml", "--verbosity=VERBOSE", "a.cs", "A.cs");
+      Assert.Contains("0 " + Path.Combine(cased, "A.cs") + " (", sorted.Output);
     }
 
     [Fact]

@@ -258,7 +258,7 @@ namespace JetBrains.CommandLine.DupFinder.Application
         {
           // The solution is created at a fresh temp file path with ".sln" appended, so it never
           // points at a user solution; it acts only as a container for solution components.
-          var fileSystemPath = FileSystemPath.TryParse(Path.GetTempFileName() + ".sln");
+          var fileSystemPath = FileSystemPath.TryParse(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".sln"));
           solution = solutionManager.CreateSolution(fileSystemPath);
         }
 

@@ -59,7 +59,7 @@ namespace JetBrains.CommandLine.DupFinder.Application.Console
         // The solution is a throwaway one at a fresh temp path; the finder uses it only as a host
         // for components, and files are supplied separately.
         using(myShellLocks.UsingWriteLock())
-          solution = solutionManager.CreateSolution(FileSystemPath.TryParse(System.IO.Path.GetTempFileName() + ".sln"));
+          solution = solutionManager.CreateSolution(FileSystemPath.TryParse(System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName() + ".sln")));
 
         var finderComponent = solution.GetComponent<DupFinderRunner>();
         var res = finderComponent.Run();

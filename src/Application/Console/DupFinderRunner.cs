@@ -201,10 +201,10 @@ namespace JetBrains.CommandLine.DupFinder.Application.Console
           myLogger.Info("  form folder '{0}' applying mask: {1}{2}.", myStartupDirectory, input, excludePatternsMessage);
           fileSet.AddRange(FindFiles(new [] { input }, excludePatterns, myStartupDirectory));
         }
-        
-        // cheap and easy way to prevent non-deterministic output: sorting input files, as ordering among tasks with same cost is not deterministic
-        fileSet.Sort((x, y) => string.CompareOrdinal(x.FullPath, y.FullPath));
       }
+
+      // cheap and easy way to prevent non-deterministic output: sorting input files, as ordering among tasks with same cost is not deterministic
+      fileSet.Sort((x, y) => string.CompareOrdinal(x.FullPath, y.FullPath));
 
       return fileSet;
     }

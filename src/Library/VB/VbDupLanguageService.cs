@@ -156,7 +156,8 @@ namespace JetBrains.CommandLine.DupFinder.Library.VB
 
     public bool HasStaticModifier(ITreeNode node)
     {
-      return ((IModifiersList) node).HasModifier(VBTokenType.STATIC_KEYWORD);
+      var modifiers = (IModifiersList) node;
+      return modifiers.HasModifier(VBTokenType.SHARED_KEYWORD) || modifiers.HasModifier(VBTokenType.STATIC_KEYWORD);
     }
 
     public ITreeNode GetClassBody(ITreeNode node)
