@@ -256,7 +256,7 @@ namespace JetBrains.CommandLine.DupFinder.Application
       {
         using (myShellLocks.UsingWriteLock())
         {
-          // The solution is created at a fresh temp file path with ".sln" appended, so it never
+          // The solution is created at a fresh random path in the temp folder, ending ".sln", so it never
           // points at a user solution; it acts only as a container for solution components.
           var fileSystemPath = FileSystemPath.TryParse(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".sln"));
           solution = solutionManager.CreateSolution(fileSystemPath);
