@@ -47,7 +47,7 @@ namespace JetBrains.CommandLine.DupFinder.Library
             // multiplier, so its collisions differ from the first; the shared settings object
             // stays unchanged.
             var hashingSettings = finderSettings.Hashing.Clone();
-            hashingSettings.ChildHashMultiplier = 5;
+            hashingSettings.ChildHashMultiplier = StdHashSettings.ANOTHER_HASH_MULTIPLIER;
             var hashFunction2 = new StdHashFunction(hashingSettings);
             // Both hashes must agree for two fragments to count as duplicates, which cuts false
             // matches from single-hash collisions.

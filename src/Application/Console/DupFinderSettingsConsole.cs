@@ -20,8 +20,8 @@ namespace JetBrains.CommandLine.DupFinder.Application.Console
 
       SkipRegionMessageSubstring.Clear();
       SkipByBeginningCommentSubstring.Clear();
-      // 50 is only an interim value; it is overwritten from the options a few lines below.
-      DiscardCost = 50;
+      // The library default is only an interim value; the options overwrite it a few lines below.
+      DiscardCost = DEFAULT_DISCARD_COST;
       Hashing = new Library.Hasher.StdHashSettings();
 
       SkipRegionMessageSubstring.AddRange(options.ExcludeCodeRegionsByNameSubstring);
