@@ -22,9 +22,9 @@ namespace JetBrains.CommandLine.DupFinder
     /// validation.
     /// </summary>
     [BuildStep]
-    public static ZonesValidationResult.PackageZoningInvalid MyZoningIsInvalid(AllAssembliesOnEverything param1)
+    public static ZonesValidationResult.PackageZoningInvalid MyZoningIsInvalid(AllAssembliesOnEverything allAssemblies)
     {
-      return ZonesValidationResult.PackageZoningInvalid.CreateForPackageOfAssembly(Assembly.GetExecutingAssembly(), param1);
+      return ZonesValidationResult.PackageZoningInvalid.CreateForPackageOfAssembly(Assembly.GetExecutingAssembly(), allAssemblies);
     }
   }
 }

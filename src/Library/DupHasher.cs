@@ -119,11 +119,10 @@ namespace JetBrains.CommandLine.DupFinder.Library
                 // we start pseudo-fragments from two nodes, one node
                 // will result in duplicated (or close to it) pseudo-fragment for each node.
 
-                for (int i = 2; i < fragmentNodeCount; i++)
+                for (int length = 2; length < fragmentNodeCount; length++)
                 {
-                    // Here i is the window length and size is the start index; e.g. 5 children and
-                    // length 3 give starts 0, 1, 2.
-                    for (var size = 0; size + i <= children.Length; size++)
+                    // E.g. 5 children and length 3 give starts 0, 1, 2.
+                    for (var start = 0; start + length <= children.Length; start++)
                     {
                         int fragmentHash = 0;
                         int fragmentHash2 = 0;
@@ -131,10 +130,10 @@ namespace JetBrains.CommandLine.DupFinder.Library
 
                         // A window must not begin or end on an unhashable child; inner zero hashes
                         // are allowed.
-                        if (nodesHashes[size] == 0 || nodesHashes[size + i - 1] == 0 || nodesHashes2[size] == 0 || nodesHashes2[size + i - 1] == 0)
+                        if (nodesHashes[start] == 0 || nodesHashes[start + length - 1] == 0 || nodesHashes2[start] == 0 || nodesHashes2[start + length - 1] == 0)
                             continue;
 
-                        for (int k = size; k < size + i; k++)
+                        for (int k = start; k < start + length; k++)
                         {
                             // Summing makes the window hash independent of child order; int
                             // addition wraps on overflow without error.
@@ -150,7 +149,7 @@ namespace JetBrains.CommandLine.DupFinder.Library
 
                         // The range runs from the first child's start to the last child's end, so
                         // any text between them is included.
-                        var fileRange = new TreeTextRange(new TreeOffset(nodesSourceFileRanges[size].StartOffset), new TreeOffset(nodesSourceFileRanges[size + i - 1].EndOffset));
+                        var fileRange = new TreeTextRange(new TreeOffset(nodesSourceFileRanges[start].StartOffset), new TreeOffset(nodesSourceFileRanges[start + length - 1].EndOffset));
                         var f = new Fragment(source, fileRange, fragmentCost);
 
                         secondHashStorage.SaveHash(f, fragmentHash2);
@@ -196,7 +195,7 @@ namespace JetBrains.CommandLine.DupFinder.Library
                         ignore = true;
                 }
 
-                //work out if this is the end of a #region and set inIgnoreSection accordingly
+                //work out if this is the end of a #region and set ignore accordingly
                 if (service.IsEndRegion(child))
                 {
                     // An unmatched end marker resets to not ignoring instead of throwing.

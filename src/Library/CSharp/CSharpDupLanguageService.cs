@@ -221,9 +221,9 @@ namespace JetBrains.CommandLine.DupFinder.Library.CSharp
     {
       if (node is IStartRegion)
       {
-        var startRegionMessage = (IStartRegion) node;
-        if (startRegionMessage.Message != null)
-          return startRegionMessage.Message.GetText();
+        var startRegion = (IStartRegion) node;
+        if (startRegion.Message != null)
+          return startRegion.Message.GetText();
       }
       return "";
     }

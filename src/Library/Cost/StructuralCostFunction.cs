@@ -63,15 +63,15 @@ namespace JetBrains.CommandLine.DupFinder.Library.Cost
         return 0;
 
       // Each counted node adds one; a leaf costs 1.
-      var childrenHashes = 1; // Current node as 1
+      var cost = 1; // Current node as 1
       ITreeNode cur = node.FirstChild;
       while (cur != null)
       {
-        childrenHashes += GetHash(service, cur);
+        cost += GetHash(service, cur);
         cur = cur.NextSibling;
       }
 
-      return childrenHashes;
+      return cost;
     }
   }
 }

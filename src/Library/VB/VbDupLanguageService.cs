@@ -189,9 +189,9 @@ namespace JetBrains.CommandLine.DupFinder.Library.VB
     {
       if (node is IRegionPreprocessorDirective)
       {
-        var startRegionMessage = (IRegionPreprocessorDirective) node;
-        if (startRegionMessage.RegionWord != null)
-          return startRegionMessage.RegionWord.GetText();
+        var startRegion = (IRegionPreprocessorDirective) node;
+        if (startRegion.RegionWord != null)
+          return startRegion.RegionWord.GetText();
       }
       return "";
     }
