@@ -45,7 +45,7 @@ namespace JetBrains.CommandLine.DupFinder.Library
         /// </summary>
         public FileHashingResult GetFileHash(SourceFile source, IFile node)
         {
-            var service = LanguageManager.Instance.TryGetService<IDupLanguageService>(((ITreeNode)node).Language);
+            var service = LanguageManager.Instance.TryGetService<IDupLanguageService>(node.Language);
 
             var hashesCollection = new HashesCollection();
             var secondHashStorage = new HashStorage();

@@ -62,8 +62,7 @@ namespace JetBrains.CommandLine.DupFinder.Application.Console
           solution = solutionManager.CreateSolution(FileSystemPath.TryParse(System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName() + ".sln")));
 
         var finderComponent = solution.GetComponent<DupFinderRunner>();
-        var res = finderComponent.Run();
-        return res;
+        return finderComponent.Run();
       }
       finally
       {

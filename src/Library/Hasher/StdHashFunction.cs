@@ -23,9 +23,8 @@ namespace JetBrains.CommandLine.DupFinder.Library.Hasher
     {
       get
       {
-        var s = new StdHashSettings { NormalizeTypes = false, DiscardLiterals = false, DiscardLocalVariablesName = false, DiscardFieldsName = false,
+        return new StdHashSettings { NormalizeTypes = false, DiscardLiterals = false, DiscardLocalVariablesName = false, DiscardFieldsName = false,
                             DiscardTypes = false };
-        return s;
       }
     }
 
@@ -50,7 +49,7 @@ namespace JetBrains.CommandLine.DupFinder.Library.Hasher
 
     public StdHashSettings Clone()
     {
-      StdHashSettings s = new StdHashSettings
+      return new StdHashSettings
       {
         NormalizeTypes = NormalizeTypes,
         DiscardLiterals = DiscardLiterals,
@@ -59,7 +58,6 @@ namespace JetBrains.CommandLine.DupFinder.Library.Hasher
         DiscardTypes = DiscardTypes,
         ChildHashMultiplier = ChildHashMultiplier,
       };
-      return s;
     }
   }
 

@@ -16,8 +16,7 @@ namespace JetBrains.CommandLine.DupFinder.Library.Util
 
         public int Compare(DuplicateInfo x, DuplicateInfo y)
         {
-            int cmp;
-            cmp = y.Cost.CompareTo(x.Cost);
+            int cmp = y.Cost.CompareTo(x.Cost);
             if (cmp != 0) return cmp;
 
             cmp = x.Count.CompareTo(y.Count);

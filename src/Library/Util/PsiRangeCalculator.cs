@@ -52,8 +52,7 @@ namespace JetBrains.CommandLine.DupFinder.Library.Util
       var file = node.GetContainingFile();
       
       var mapping = GetMapping(file);
-      var treeNodeId = mapping[node];
-      return treeNodeId;
+      return mapping[node];
     }
 
     /// <summary>
